@@ -1,0 +1,17 @@
+namespace CytaNor;
+
+public static class TimeUtil
+{
+    private static readonly TimeZoneInfo TurkeyTz = TimeZoneInfo.FindSystemTimeZoneById("Turkey Standard Time");
+
+    public static DateTime NowTR()
+    {
+        return TimeZoneInfo.ConvertTimeFromUtc(DateTime.UtcNow, TurkeyTz);
+    }
+
+    public static string Format(TimeSpan ts)
+    {
+        int hours = (int)ts.TotalHours;
+        return $"{hours:D2}:{ts.Minutes:D2}:{ts.Seconds:D2}";
+    }
+}
