@@ -60,7 +60,7 @@ namespace CytaNor
         public Task<dynamic> Login(string email, string password)
             => Auth.Login(email, password);
 
-        public (bool ValidToken, bool SubscriptionActive) CheckToken()
+        public (bool IsValid, bool IsVerified) CheckToken()
             => Auth.CheckToken();
 
         public void ClearAuthInfo()
@@ -80,7 +80,7 @@ namespace CytaNor
 
         // ==================== KREDİ METODLARI ====================
 
-        public Task<(double credit, string unit)> GetCreditInfo()
+        public Task<(double credit, string status)> GetCreditInfo()
             => Credits.GetCreditInfo();
 
         public Task<(bool isSufficient, string message, double currentCredit, double requiredCredit)> CheckSufficientCredit(double duration)
@@ -147,7 +147,7 @@ namespace CytaNor
         public Task<VersionInfo> GetVersionInfo()
             => Updates.GetVersionInfo();
 
-        public Task<(bool success, string errorMessage, string verifiedTempPath)> DownloadUpdate(
+        public Task<(bool success, string verifiedTempPath, string errorMessage)> DownloadUpdate(
             string downloadUrl,
             string destinationPath,
             IProgress<int> progressCallback = null,

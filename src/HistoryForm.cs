@@ -47,8 +47,7 @@ public class HistoryForm : Form
         {
             Location = new Point(16, 16),
             Size = new Size(728, 26),
-            Anchor = AnchorStyles.Top | AnchorStyles.Left | AnchorStyles.Right,
-            PlaceholderText = "Dosya adında ara"
+            Anchor = AnchorStyles.Top | AnchorStyles.Left | AnchorStyles.Right
         };
 
         // Her tuşta sunucuya gitmemek için 400ms gecikmeli arama.

@@ -83,7 +83,7 @@ internal static class Program
                     if (s is TranscriptionForm tForm && tForm.IsLoggedOut)
                     {
                         Application.Exit();
-                        System.Diagnostics.Process.Start(Environment.ProcessPath ?? Application.ExecutablePath);
+                        System.Diagnostics.Process.Start(Application.ExecutablePath);
                     }
                 };
                 Application.Run(mainForm);

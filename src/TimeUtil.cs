@@ -2,7 +2,8 @@ namespace CytaNor;
 
 public static class TimeUtil
 {
-    private static readonly TimeZoneInfo TurkeyTz = TimeZoneInfo.FindSystemTimeZoneById("Turkey Standard Time");
+    private static readonly TimeZoneInfo TurkeyTz = TimeZoneInfo.FindSystemTimeZoneById(
+        Environment.OSVersion.Platform == PlatformID.Win32NT ? "Turkey Standard Time" : "Europe/Istanbul");
 
     public static DateTime NowTR()
     {

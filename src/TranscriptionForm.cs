@@ -413,7 +413,6 @@ namespace CytaNor
             // Read-only, so the path changes only through the dialog or a drop, both of which go
             // through HandleSelectedFile's validation.
             txtFilePath.ReadOnly = true;
-            txtFilePath.PlaceholderText = "Dosya seçin veya sürükleyin · toplu döküm için birden fazla seçebilirsiniz";
 
             // Seçili dosyanın SHA-256 özeti (hesaplanınca görünür; tıklayınca panoya kopyalanır)
             if (_lblSourceHash == null)
@@ -548,8 +547,7 @@ namespace CytaNor
                     Size = new Size(614, 24),
                     Anchor = AnchorStyles.Top | AnchorStyles.Left | AnchorStyles.Right,
                     Font = new Font("Segoe UI", 9.5f),
-                    MaxLength = 3000,
-                    PlaceholderText = "İsim, yer adı, dosya no… virgülle ayırın (isteğe bağlı)"
+                    MaxLength = 3000
                 };
                 _optionsToolTip.SetToolTip(_txtKeyterms,
                     "Kayıtta geçen kişi/yer adları, dosya numaraları gibi terimleri yazın; döküm bu yazımları kullanır. En fazla 50 terim.");
@@ -669,7 +667,6 @@ namespace CytaNor
             // this handler fires first and DisplayResult then overwrites the label with its own
             // line that adds the duration.
             txtTranscription.TextChanged += (s, e) => UpdateTextStatistics();
-            txtTranscription.PlaceholderText = "Döküm metni burada görünecek.";
 
             // 5. Ses Oynatıcı Kontrolleri ve Alt Butonlar
             if (_audioBarPanel == null)
@@ -1689,7 +1686,7 @@ namespace CytaNor
             {
                 UpdateStatus("Döküm durduruldu.", Color.Orange);
             }
-            catch (PartialTranscriptionException ex)
+            catch (PartialMediaTranscriptionException ex)
             {
                 // Some parts finished and were saved and shown before a later part failed; the
                 // message carries the saved file path.
@@ -1910,10 +1907,10 @@ namespace CytaNor
                     }
                     // Wraps the original exception so StartTranscription can tell a partial result
                     // from a complete failure.
-                    throw new PartialTranscriptionException(
+                    throw new PartialMediaTranscriptionException(
                         $"{completedPartCount}/{uploadFiles.Count} bölüm tamamlandı; sonraki bölüm başarısız oldu. " +
                         $"Kısmi döküm kaydedildi: {partialPath}. {ex.Message}",
-                        ex);
+                        combinedTranscript.ToString(), completedPartCount, uploadFiles.Count, ex);
                 }
                 throw;
             }
@@ -2198,7 +2195,7 @@ namespace CytaNor
                 // clamped first: 100.4 rounds to 100 and stays valid.
                 int percentage = (int)Math.Round(_audioPlayerService.ProgressPercentage);
                 // 0-100 skalını TrackBar'ın dinamik sınırlarına güvenli şekilde çek
-                trackBarAudio.Value = Math.Clamp(percentage, trackBarAudio.Minimum, trackBarAudio.Maximum);
+                trackBarAudio.Value = Math.Max(trackBarAudio.Minimum, Math.Min(percentage, trackBarAudio.Maximum));
                 lblPlayerStatus.Text = _audioPlayerService.FormattedStatus;
             }
         }
@@ -3254,8 +3251,7 @@ namespace CytaNor
             {
                 Location = new Point(0, 4),
                 Size = new Size(230, 24),
-                Font = new Font("Segoe UI", 9.5f),
-                PlaceholderText = "Döküm içinde ara (Ctrl+F)"
+                Font = new Font("Segoe UI", 9.5f)
             };
             // Each keystroke searches again from the first match.
             _txtSearch.TextChanged += (s, e) => RunSearch(resetIndex: true);
@@ -3735,8 +3731,7 @@ namespace CytaNor
                     {
                         Location = new Point(190, y),
                         Size = new Size(254, 24),
-                        MaxLength = 60,
-                        PlaceholderText = "ör. Sunucu, Av. Ayşe Demir"
+                        MaxLength = 60
                     };
                     form.Controls.Add(lbl);
                     form.Controls.Add(txt);

@@ -29,7 +29,7 @@ namespace CytaNor
 
             Screen screen = Screen.FromPoint(Cursor.Position);
             Rectangle wa = screen.WorkingArea;
-            float dpiScale = form.DeviceDpi / 96f;
+            float dpiScale = Dpi(form) / 96f;
             int wantW = (int)(designSize.Width * dpiScale);
             int wantH = (int)(designSize.Height * dpiScale);
             int capW = (int)(maxFirstSize.Width * dpiScale);
@@ -62,7 +62,7 @@ namespace CytaNor
                     ["w"] = r.Width,
                     ["h"] = r.Height,
                     ["maximized"] = form.WindowState == FormWindowState.Maximized,
-                    ["dpi"] = form.DeviceDpi,
+                    ["dpi"] = Dpi(form),
                 };
                 Directory.CreateDirectory(Path.GetDirectoryName(FilePath)!);
                 File.WriteAllText(FilePath, o.ToString());
@@ -107,5 +107,11 @@ namespace CytaNor
         }
 
         private static int Clamp(int v, int lo, int hi) => Math.Max(lo, Math.Min(hi, v));
+
+        private static float Dpi(Form form)
+        {
+            using Graphics g = form.CreateGraphics();
+            return g.DpiX;
+        }
     }
 }

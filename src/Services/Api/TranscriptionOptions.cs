@@ -122,8 +122,8 @@ namespace CytaNor.Services.Api
         {
             using var stream = new FileStream(filePath, FileMode.Open, FileAccess.Read, FileShare.Read, 1024 * 1024, true);
             using var sha = SHA256.Create();
-            var hash = await sha.ComputeHashAsync(stream, cancellationToken);
-            return Convert.ToHexString(hash).ToLowerInvariant();
+            var hash = await Task.Run(() => sha.ComputeHash(stream), cancellationToken);
+            return BitConverter.ToString(hash).Replace("-", "").ToLowerInvariant();
         }
     }
 }

@@ -158,7 +158,7 @@ namespace CytaNor.Services.Api
 
                         long totalBytes = response.Content.Headers.ContentLength ?? 0;
 
-                        using (var contentStream = await response.Content.ReadAsStreamAsync(cancellationToken))
+                        using (var contentStream = await response.Content.ReadAsStreamAsync())
                         using (var fileStream = new FileStream(destinationPath, FileMode.Create, FileAccess.Write, FileShare.None))
                         {
                             byte[] buffer = new byte[81920]; // 80KB buffer
@@ -239,7 +239,7 @@ namespace CytaNor.Services.Api
             using var stream = File.OpenRead(path);
             using var sha = SHA256.Create();
             byte[] hash = sha.ComputeHash(stream);
-            return Convert.ToHexString(hash);
+            return BitConverter.ToString(hash).Replace("-", "");
         }
 
         private static void TryDelete(string path)

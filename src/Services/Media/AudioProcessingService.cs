@@ -173,7 +173,8 @@ namespace CytaNor.Services.Media
                                 try
                                 {
                                     string wavOutputPath = Path.ChangeExtension(outputPath, ".wav");
-                                    File.Move(tempWav, wavOutputPath, true);
+                                    File.Copy(tempWav, wavOutputPath, true);
+                                    File.Delete(tempWav);
                                     if (File.Exists(wavOutputPath))
                                     {
                                         return wavOutputPath;

@@ -6,6 +6,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Text;
 using System.Text.RegularExpressions;
+using Color = DocumentFormat.OpenXml.Wordprocessing.Color;
 
 namespace CytaNor.Services.Media
 {
