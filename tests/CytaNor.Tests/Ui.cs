@@ -1,0 +1,83 @@
+using System.Reflection;
+
+namespace CytaNor.Tests;
+
+/// <summary>
+/// Runs test bodies on an STA thread with a Windows Forms message loop, reaches the forms'
+/// private members as the program's own handlers do, and answers the message boxes they show.
+/// </summary>
+internal static class Ui
+{
+    private const BindingFlags Any = BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic;
+
+    /// <summary>Texts of the message boxes answered so far, newest last.</summary>
+    public static readonly List<string> Dialogs = new();
+
+    /// <summary>Answer given to the next message boxes.</summary>
+    public static DialogResult Answer = DialogResult.Yes;
+
+    public static void Run(Action body)
+    {
+        Exception? error = null;
+        var thread = new Thread(() =>
+        {
+            SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+            var watcher = new System.Windows.Forms.Timer { Interval = 100 };
+            watcher.Tick += (s, e) => AnswerMessageBoxes();
+            watcher.Start();
+            try { body(); }
+            catch (Exception ex) { error = ex; }
+            finally
+            {
+                watcher.Dispose();
+                foreach (Form f in Application.OpenForms.Cast<Form>().ToList()) f.Dispose();
+            }
+        });
+        thread.SetApartmentState(ApartmentState.STA);
+        thread.Start();
+        thread.Join();
+        if (error != null) throw new Exception(error.Message, error);
+    }
+
+    /// <summary>Pumps messages until the condition holds; false when the time ran out.</summary>
+    public static bool Until(Func<bool> condition, double seconds = 60)
+    {
+        var end = DateTime.UtcNow.AddSeconds(seconds);
+        while (!condition())
+        {
+            if (DateTime.UtcNow > end) return false;
+            Application.DoEvents();
+            Thread.Sleep(20);
+        }
+        return true;
+    }
+
+    public static void Wait(double seconds) => Until(() => false, seconds);
+
+    public static T Get<T>(object target, string name)
+    {
+        var type = target.GetType();
+        var field = type.GetField(name, Any);
+        if (field != null) return (T)field.GetValue(target)!;
+        return (T)type.GetProperty(name, Any)!.GetValue(target)!;
+    }
+
+    public static void Set(object target, string name, object? value)
+        => target.GetType().GetField(name, Any)!.SetValue(target, value);
+
+    public static object? Call(object target, string name, params object?[] args)
+    {
+        var method = target.GetType().GetMethods(Any).First(m => m.Name == name && m.GetParameters().Length == args.Length);
+        return method.Invoke(target, args);
+    }
+
+    private static void AnswerMessageBoxes()
+    {
+        foreach (Form form in Application.OpenForms.Cast<Form>().ToList())
+        {
+            if (!form.GetType().FullName!.Contains("MessageBoxForm") || !form.Visible) continue;
+            Dialogs.Add((string)form.GetType().GetField("msgbox_text", Any)!.GetValue(form)!);
+            form.DialogResult = Answer;
+        }
+    }
+}
