@@ -16,6 +16,11 @@ internal static class Ui
     /// <summary>Answer given to the next message boxes.</summary>
     public static DialogResult Answer = DialogResult.Yes;
 
+    /// <summary>Called once for each other dialog that opens, to fill it in and close it.</summary>
+    public static Action<Form>? OnDialog;
+
+    private static readonly HashSet<Form> Seen = new();
+
     public static void Run(Action body)
     {
         Exception? error = null;
@@ -75,7 +80,12 @@ internal static class Ui
     {
         foreach (Form form in Application.OpenForms.Cast<Form>().ToList())
         {
-            if (!form.GetType().FullName!.Contains("MessageBoxForm") || !form.Visible) continue;
+            if (!form.Visible || !form.Modal || !Seen.Add(form)) continue;
+            if (!form.GetType().FullName!.Contains("MessageBoxForm"))
+            {
+                OnDialog?.Invoke(form);
+                continue;
+            }
             Dialogs.Add((string)form.GetType().GetField("msgbox_text", Any)!.GetValue(form)!);
             form.DialogResult = Answer;
         }
