@@ -7,14 +7,16 @@ export UpdateDownloadUrl="https://localhost:$PORTAL_HTTPS_PORT/downloads"
 export PurchaseUrl="$PORTAL_HTTP/pricing.php"
 export MONO_IOMAP=all
 
-# Starts the web service stand-in unless it already answers; PORTAL_PID is set when started here.
+# Starts the web service stand-in unless it already answers (PORTAL_PID is set when started
+# here), then makes this machine trust its HTTPS certificate.
 start_portal() {
-  curl -s -o /dev/null "$PORTAL_HTTP/" && return 0
-  dotnet stubs/PortalServer/bin/Debug/net10.0/PortalServer.dll --urls "$PORTAL_HTTP" >/tmp/portal.log 2>&1 &
-  PORTAL_PID=$!
-  for _ in $(seq 60); do
-    curl -s -o /dev/null "$PORTAL_HTTP/" && break
-    sleep 0.5
-  done
-  [ -f stubs/PortalServer/cert/localhost.crt ] && bash stubs/trust-cert.sh >/dev/null 2>&1 || true
+  if ! curl -s -o /dev/null "$PORTAL_HTTP/"; then
+    dotnet stubs/PortalServer/bin/Debug/net10.0/PortalServer.dll --urls "$PORTAL_HTTP" >/tmp/portal.log 2>&1 &
+    PORTAL_PID=$!
+    for _ in $(seq 120); do
+      curl -s -o /dev/null "$PORTAL_HTTP/" && break
+      sleep 0.5
+    done
+  fi
+  bash stubs/trust-cert.sh >/dev/null
 }

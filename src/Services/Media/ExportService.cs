@@ -42,7 +42,7 @@ namespace CytaNor.Services.Media
                 @")";
             normalized = Regex.Replace(
                 normalized,
-                @"(?<!^)\s*(" + speakerOrTimestampPattern + @")\s*",
+                @"(?<!^|^\[[^\]\n]*\]\s*)\s*(" + speakerOrTimestampPattern + @")\s*",
                 "\n$1 ",
                 RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
             normalized = Regex.Replace(
