@@ -10,7 +10,6 @@ namespace CytaNor;
 public class BatchTranscriptionForm : Form
 {
     private static readonly Color PrimaryColor = Color.FromArgb(37, 99, 235);
-    private static readonly Color PrimaryLight = Color.FromArgb(239, 246, 255);
     private static readonly Color TextMuted = Color.FromArgb(100, 116, 139);
     private static readonly Color SuccessColor = Color.FromArgb(22, 163, 74);
     private static readonly Color WarningColor = Color.FromArgb(217, 119, 6);
@@ -91,10 +90,10 @@ public class BatchTranscriptionForm : Form
             SetState(item, item.State, supported ? "Bekliyor" : "Desteklenmeyen dosya türü");
         }
 
-        _btnStart = MakeButton("Başlat", 16, 100, AnchorStyles.Bottom | AnchorStyles.Left);
-        _btnCancel = MakeButton("İptal", 122, 100, AnchorStyles.Bottom | AnchorStyles.Left);
-        _btnSave = MakeButton("Kaydet", 498, 100, AnchorStyles.Bottom | AnchorStyles.Right);
-        _btnClose = MakeButton("Kapat", 604, 100, AnchorStyles.Bottom | AnchorStyles.Right);
+        _btnStart = HistoryForm.MakeButton("Başlat", 16, 100, AnchorStyles.Bottom | AnchorStyles.Left, 406);
+        _btnCancel = HistoryForm.MakeButton("İptal", 122, 100, AnchorStyles.Bottom | AnchorStyles.Left, 406);
+        _btnSave = HistoryForm.MakeButton("Kaydet", 498, 100, AnchorStyles.Bottom | AnchorStyles.Right, 406);
+        _btnClose = HistoryForm.MakeButton("Kapat", 604, 100, AnchorStyles.Bottom | AnchorStyles.Right, 406);
         _btnStart.BackColor = PrimaryColor;
         _btnStart.ForeColor = Color.White;
 
@@ -126,24 +125,6 @@ public class BatchTranscriptionForm : Form
 
         UpdateSummary();
         UpdateButtons();
-    }
-
-    private Button MakeButton(string text, int x, int width, AnchorStyles anchor)
-    {
-        Button button = new Button
-        {
-            Text = text,
-            Location = new Point(x, 406),
-            Size = new Size(width, 32),
-            Anchor = anchor,
-            FlatStyle = FlatStyle.Flat,
-            BackColor = PrimaryLight,
-            ForeColor = PrimaryColor,
-            Cursor = Cursors.Hand,
-            Font = new Font("Segoe UI", 9f, FontStyle.Bold)
-        };
-        button.FlatAppearance.BorderColor = Color.FromArgb(191, 219, 254);
-        return button;
     }
 
     private async Task RunAsync()

@@ -130,12 +130,12 @@ public class HistoryForm : Form
         FormClosed += (s, e) => _searchDelay.Dispose();
     }
 
-    private Button MakeButton(string text, int x, int width, AnchorStyles anchor)
+    internal static Button MakeButton(string text, int x, int width, AnchorStyles anchor, int y = 446)
     {
         Button button = new Button
         {
             Text = text,
-            Location = new Point(x, 446),
+            Location = new Point(x, y),
             Size = new Size(width, 32),
             Anchor = anchor,
             FlatStyle = FlatStyle.Flat,

@@ -10,7 +10,6 @@ namespace CytaNor;
 public class UpdateForm : Form
 {
     private static readonly Color PrimaryColor = Color.FromArgb(37, 99, 235);
-    private static readonly Color PrimaryLight = Color.FromArgb(239, 246, 255);
     private static readonly Color TextMuted = Color.FromArgb(100, 116, 139);
     private static readonly Color ErrorColor = Color.FromArgb(220, 38, 38);
 
@@ -107,9 +106,9 @@ public class UpdateForm : Form
         };
 
         // Zorunlu güncellemede ertelemek sunulmaz; "Manuel İndir" onun yerine geçer.
-        _btnManual = MakeButton("Manuel İndir", versionInfo.IsMandatory ? 272 : 170, 116);
-        _btnLater = MakeButton("Daha Sonra", 292, 96);
-        _btnUpdate = MakeButton("Şimdi Güncelle", 394, 130);
+        _btnManual = HistoryForm.MakeButton("Manuel İndir", versionInfo.IsMandatory ? 272 : 170, 116, AnchorStyles.Bottom | AnchorStyles.Right, 412);
+        _btnLater = HistoryForm.MakeButton("Daha Sonra", 292, 96, AnchorStyles.Bottom | AnchorStyles.Right, 412);
+        _btnUpdate = HistoryForm.MakeButton("Şimdi Güncelle", 394, 130, AnchorStyles.Bottom | AnchorStyles.Right, 412);
         _btnUpdate.BackColor = PrimaryColor;
         _btnUpdate.ForeColor = Color.White;
         _btnLater.Visible = !versionInfo.IsMandatory;
@@ -133,24 +132,6 @@ public class UpdateForm : Form
 
         // Pencere indirme sırasında kapatılırsa indirme iptal edilir.
         FormClosing += (s, e) => _downloadCts?.Cancel();
-    }
-
-    private Button MakeButton(string text, int x, int width)
-    {
-        Button button = new Button
-        {
-            Text = text,
-            Location = new Point(x, 412),
-            Size = new Size(width, 32),
-            Anchor = AnchorStyles.Bottom | AnchorStyles.Right,
-            FlatStyle = FlatStyle.Flat,
-            BackColor = PrimaryLight,
-            ForeColor = PrimaryColor,
-            Cursor = Cursors.Hand,
-            Font = new Font("Segoe UI", 9f, FontStyle.Bold)
-        };
-        button.FlatAppearance.BorderColor = Color.FromArgb(191, 219, 254);
-        return button;
     }
 
     private async Task DownloadAndInstallAsync()
