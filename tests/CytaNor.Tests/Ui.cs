@@ -21,10 +21,24 @@ internal static class Ui
 
     private static readonly HashSet<Form> Seen = new();
 
+    // One STA thread for every Run: Mono's WindowsFormsSynchronizationContext posts to a control made
+    // on the first thread that used it, so awaits in handlers resume only on that thread.
+    private static readonly System.Collections.Concurrent.BlockingCollection<Action> Work = new();
+    private static readonly Thread UiThread = StartUiThread();
+
+    private static Thread StartUiThread()
+    {
+        var thread = new Thread(() => { foreach (var work in Work.GetConsumingEnumerable()) work(); }) { IsBackground = true };
+        thread.SetApartmentState(ApartmentState.STA);
+        thread.Start();
+        return thread;
+    }
+
     public static void Run(Action body)
     {
         Exception? error = null;
-        var thread = new Thread(() =>
+        using var done = new ManualResetEventSlim();
+        Work.Add(() =>
         {
             SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
             var watcher = new System.Windows.Forms.Timer { Interval = 100 };
@@ -35,12 +49,12 @@ internal static class Ui
             finally
             {
                 watcher.Dispose();
+                OnDialog = null;
                 foreach (Form f in Application.OpenForms.Cast<Form>().ToList()) f.Dispose();
+                done.Set();
             }
         });
-        thread.SetApartmentState(ApartmentState.STA);
-        thread.Start();
-        thread.Join();
+        done.Wait();
         if (error != null) throw new Exception(error.Message, error);
     }
 

@@ -183,7 +183,8 @@ namespace CytaNor.Services.Api
             Token = json["token"]?.ToString();
             UserData = json["user"] as JObject ?? new JObject();
             _expiresAt = json["expires_at"]?.Value<DateTime?>()?.ToUniversalTime() ?? DateTime.UtcNow.AddDays(30);
-            SaveSession();
+            // E-postası doğrulanmamış hesabın oturumu saklanmaz; sonraki açılış giriş ekranıyla başlar.
+            if (IsVerified()) SaveSession();
         }
 
         private void SaveSession()

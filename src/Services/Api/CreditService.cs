@@ -17,10 +17,11 @@ namespace CytaNor.Services.Api
         public const string SOURCE_SERVER = "Sunucudan alındı";
         public const string SOURCE_CACHE = "Önbellekten alındı";
 
-        // Belirli bir kredi bilgi mesajının güvenilir bir sunucu/önbellek yanıtı olup olmadığını kontrol eder
+        // Belirli bir kredi bilgi mesajının güvenilir bir sunucu yanıtı olup olmadığını kontrol eder;
+        // istek başarısız olunca dönen önbellekteki bakiye bilinen bir bakiye sayılmaz
         public static bool IsCreditInfoReliable(string message)
         {
-            return message == SOURCE_SERVER || message == SOURCE_CACHE;
+            return message == SOURCE_SERVER;
         }
 
         public CreditService(HttpClient httpClient, string baseUrl, AuthService authService)
