@@ -8,4 +8,4 @@ dotnet build CytaNor.sln -v q -nologo
 PORTAL_PID=
 start_portal
 trap '[ -n "$PORTAL_PID" ] && kill $PORTAL_PID' EXIT
-xvfb-run -a dotnet test CytaNor.sln --no-build -v q -nologo
+xvfb-run -a dotnet test CytaNor.sln --no-build -nologo --logger "console;verbosity=normal"
