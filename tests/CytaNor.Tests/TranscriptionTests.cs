@@ -27,6 +27,37 @@ public class TranscriptionTests
         });
     }
 
+    // J9: a known balance below the estimate offers to buy credit and stops; an unknown one asks first.
+    [Fact]
+    public void BalanceIsCheckedBeforeTheRun()
+    {
+        var low = Fixtures.SignedIn("low@example.com");
+        string file = Fixtures.Silence(70);
+        try
+        {
+            Ui.Answer = DialogResult.No;
+            Ui.Run(() =>
+            {
+                foreach (var (client, question, stop) in new[]
+                {
+                    (low, "Ses dosyanız için yeterli krediniz bulunmuyor.", "İşlem yetersiz kredi nedeniyle iptal edildi"),
+                    (new ApiClient("http://127.0.0.1:9/api"), "Kredi bakiyeniz şu anda doğrulanamadı.",
+                        "İşlem kullanıcı tarafından durduruldu (kredi doğrulanamadı).")
+                })
+                {
+                    var form = new TranscriptionForm(client);
+                    form.Show();
+                    Ui.Call(form, "HandleSelectedFile", file);
+                    Ui.Call(form, "StartTranscription");
+                    var status = Ui.Get<Label>(form, "lblStatus");
+                    Assert.True(Ui.Until(() => status.Text == stop, 30), status.Text);
+                    Assert.StartsWith(question, Ui.Dialogs.Last());
+                }
+            });
+        }
+        finally { Ui.Answer = DialogResult.Yes; }
+    }
+
     // J8: advanced mode doubles the estimate and the charge; time and speaker labels come back in
     // the text and the record, which also holds the file's SHA-256.
     [Fact]
