@@ -92,7 +92,6 @@ public sealed class Portal
     public readonly Dictionary<string, Upload> Uploads = new();
     public readonly List<Transcription> Transcriptions = new();
     public readonly List<LedgerEntry> Ledger = new();
-    public readonly Dictionary<string, int> VerifyCodes = new();
     private int _nextTranscriptionId = 1;
 
     public static Portal Load(string accountsPath)

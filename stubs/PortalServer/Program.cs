@@ -514,25 +514,9 @@ app.MapPost("/resend-verification.php", async (HttpRequest req) =>
         var user = portal.Users.FirstOrDefault(u => string.Equals(u.Email, email, StringComparison.OrdinalIgnoreCase));
         if (user == null)
             return Html("E-posta doğrulama", null, "<p class=\"error\">Bu e-posta adresiyle kayıtlı hesap bulunamadı.</p>", 404);
-        if (user.IsVerified)
-            return Html("E-posta doğrulama", null, "<p class=\"ok\">Bu hesabın e-posta adresi zaten doğrulanmış.</p>");
-        string code = Portal.RandomHex(16);
-        portal.VerifyCodes[code] = user.Id;
-        return Html("E-posta doğrulama", null,
-            $"<p class=\"ok\">Doğrulama bağlantısı {H(user.Email)} adresine hazırlandı.</p>" +
-            $"<p>Bu deneme sunucusu e-posta göndermez; bağlantı: <a href=\"/verify.php?code={code}\">/verify.php?code={code}</a></p>");
-    }
-});
-
-app.MapGet("/verify.php", (HttpRequest req) =>
-{
-    lock (portal.Gate)
-    {
-        string code = req.Query["code"].ToString();
-        if (!portal.VerifyCodes.Remove(code, out int id) || portal.FindUser(id) is not { } user)
-            return Html("E-posta doğrulama", null, "<p class=\"error\">Doğrulama bağlantısı geçersiz ya da kullanılmış.</p>", 400);
-        user.IsVerified = true;
-        return Html("E-posta doğrulama", null, $"<p class=\"ok\">{H(user.Email)} adresi doğrulandı. Artık uygulamada giriş yapabilirsiniz.</p>");
+        return Html("E-posta doğrulama", null, user.IsVerified
+            ? "<p class=\"ok\">Bu hesabın e-posta adresi zaten doğrulanmış.</p>"
+            : $"<p class=\"ok\">Doğrulama bağlantısı {H(user.Email)} adresine gönderildi (bu deneme sunucusu e-posta göndermez).</p>");
     }
 });
 
