@@ -93,7 +93,8 @@ public class MediaTests
 
             Ui.Call(form, "HandleSelectedFile", broken);
             Assert.True(Ui.Until(() => status.Text == "Ses çıkarma işlemi başarısız oldu.", 30), status.Text);
-            Assert.StartsWith("Bu video dosyasından ses çıkarılamadı.", Ui.Dialogs.Last());
+            // Under Mono the box can still be open when the status changes; wait until it is answered.
+            Assert.True(Ui.Until(() => Ui.Dialogs.Last().StartsWith("Bu video dosyasından ses çıkarılamadı."), 10), Ui.Dialogs.Last());
         });
     }
 
