@@ -228,6 +228,7 @@ namespace CytaNor
             ShowStatus("Giriş yapılıyor...", PrimaryColor);
             _loginInProgress = true;
             btnLogin.Enabled = false;
+            _apiClient.Auth.RememberSession = chkRememberMe.Checked;
 
             try
             {
@@ -274,6 +275,7 @@ namespace CytaNor
             if (_loginInProgress) return;
 
             var request = _apiClient.Auth.CreateBrowserLoginRequest();
+            _apiClient.Auth.RememberSession = chkRememberMe.Checked;
             _loginInProgress = true;
             _browserLoginCancelledByUser = false;
             _browserLoginCts = new CancellationTokenSource(TimeSpan.FromMinutes(10));

@@ -130,8 +130,15 @@ public class UpdateForm : Form
         // Odak notlarda olursa metnin tamamı seçili açılır.
         ActiveControl = _btnUpdate;
 
-        // Pencere indirme sırasında kapatılırsa indirme iptal edilir.
-        FormClosing += (s, e) => _downloadCts?.Cancel();
+        // Pencere indirme sırasında kapatılırsa indirme iptal edilir. Zorunlu güncellemenin penceresi
+        // kapatılırsa program da kapanır; Mono'da Exit'in tüm döngüleri bitirmesi için pencerenin
+        // döngüsünden çıkıldıktan sonra.
+        FormClosing += (s, e) =>
+        {
+            _downloadCts?.Cancel();
+            if (versionInfo.IsMandatory && e.CloseReason == CloseReason.UserClosing)
+                SynchronizationContext.Current?.Post(_ => Application.Exit(), null);
+        };
     }
 
     private async Task DownloadAndInstallAsync()

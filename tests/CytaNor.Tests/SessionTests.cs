@@ -79,7 +79,8 @@ public class SessionTests
     }
 
     // J3: a second click cancels; the approval time running out is reported; the short code shown, approved
-    // on the web page, signs in through the poll and opens the main window.
+    // on the web page, signs in through the poll and opens the main window; "Beni Hatırla" unticked, no
+    // session is kept on disk, not even after the balance is refreshed.
     [Fact]
     public void SignInThroughTheBrowser()
     {
@@ -101,13 +102,17 @@ public class SessionTests
             Assert.True(Ui.Until(() => status.Text == "Onay süresi doldu. Lütfen tekrar deneyin.", 10), status.Text);
             Assert.Equal(Color.Red, status.ForeColor);
 
+            Ui.Get<CheckBox>(form, "chkRememberMe").Checked = false;
+            File.Delete(SessionFile); // a late balance refresh of an earlier test's client may have saved one
             Click();
             string code = Regex.Match(status.Text, @"Doğrulama kodu: ([A-Z0-9]{4}-[A-Z0-9]{4})$").Groups[1].Value;
             var approval = Http.PostAsync(Config.WebBaseUrl + "/desktop_login.php", new FormUrlEncodedContent(
                 new Dictionary<string, string> { ["code"] = code, ["email"] = "demo@example.com", ["password"] = Fixtures.Password })).Result;
             Assert.Equal(HttpStatusCode.OK, approval.StatusCode);
             Assert.True(Ui.Until(() => Open<TranscriptionForm>() != null, 15), status.Text);
-            Assert.Equal("demo@example.com", SavedEmail());
+            var header = Ui.Get<Button>(Open<TranscriptionForm>(), "btnDropDown");
+            Assert.True(Ui.Until(() => header.Text != "Kalan Kredi: 0.0 ▾", 15) && header.Text.StartsWith("Kalan Kredi: "), header.Text);
+            Assert.Null(SavedEmail());
         });
     }
 
@@ -168,7 +173,8 @@ public class SessionTests
         }
     }
 
-    // J4: the same or an unreadable version is not newer; a mandatory update offers no "later"; a wrong
+    // J4: the same or an unreadable version is not newer; a mandatory update offers no "later" and closing
+    // it ends the program; a wrong
     // SHA-256, plain http and another host are refused and leave no file.
     [Fact]
     public void UpdateRulesRefuseWhatCannotBeTrusted()
@@ -195,15 +201,19 @@ public class SessionTests
         info.IsMandatory = true;
         Ui.Run(() =>
         {
-            var update = new UpdateForm(client, info, null);
+            var program = new Form();
+            program.Show();
+            var update = new UpdateForm(client, info, program);
             update.Show();
             Assert.False(Ui.Get<Button>(update, "_btnLater").Visible);
             Assert.Null(update.CancelButton);
+            update.Close(); // without updating: the program ends
+            Assert.True(Ui.Until(() => program.IsDisposed, 10));
         });
     }
 
     // J5: the header shows the service's balance, the menu starts with the e-mail, a 15-minute timer
-    // refreshes it; with the service down the header says the balance is unknown.
+    // refreshes it; with the service down the header keeps the cached balance; signed out it says unknown.
     [Fact]
     public void CreditBalanceInHeaderAndMenu()
     {
@@ -221,10 +231,15 @@ public class SessionTests
             var timer = Ui.Get<System.Windows.Forms.Timer>(form, "_creditUpdateTimer");
             Assert.True(timer.Enabled && timer.Interval == 15 * 60 * 1000);
 
-            var down = new TranscriptionForm(new ApiClient("http://127.0.0.1:9/api")); // same saved session
-            down.Show();
-            header = Ui.Get<Button>(down, "btnDropDown");
-            Assert.True(Ui.Until(() => header.Text == "Kredi bilgisi alınamadı ▾", 15), header.Text);
+            var down = new ApiClient("http://127.0.0.1:9/api"); // same saved session
+            foreach (var expected in new[] { $"Kalan Kredi: {credit:F1} ▾", "Kredi bilgisi alınamadı ▾" })
+            {
+                var other = new TranscriptionForm(down);
+                other.Show();
+                header = Ui.Get<Button>(other, "btnDropDown");
+                Assert.True(Ui.Until(() => header.Text == expected, 15), header.Text);
+                down.ClearAuthInfo();
+            }
         });
     }
 

@@ -27,12 +27,17 @@ public class TranscriptionTests
         });
     }
 
-    // J9: a known balance below the estimate offers to buy credit and stops; an unknown one asks first.
+    // J9: a balance below the estimate, from the service or, with the service down, from the cache,
+    // offers to buy credit and stops; an unknown one (signed out) asks first.
     [Fact]
     public void BalanceIsCheckedBeforeTheRun()
     {
         var low = Fixtures.SignedIn("low@example.com");
+        var down = new ApiClient("http://127.0.0.1:9/api"); // same saved session
+        var signedOut = new ApiClient("http://127.0.0.1:9/api");
+        signedOut.ClearAuthInfo();
         string file = Fixtures.Silence(70);
+        const string Short = "Ses dosyanız için yeterli krediniz bulunmuyor.", Cancelled = "İşlem yetersiz kredi nedeniyle iptal edildi";
         try
         {
             Ui.Answer = DialogResult.No;
@@ -40,9 +45,8 @@ public class TranscriptionTests
             {
                 foreach (var (client, question, stop) in new[]
                 {
-                    (low, "Ses dosyanız için yeterli krediniz bulunmuyor.", "İşlem yetersiz kredi nedeniyle iptal edildi"),
-                    (new ApiClient("http://127.0.0.1:9/api"), "Kredi bakiyeniz şu anda doğrulanamadı.",
-                        "İşlem kullanıcı tarafından durduruldu (kredi doğrulanamadı).")
+                    (low, Short, Cancelled), (down, Short, Cancelled),
+                    (signedOut, "Kredi bakiyeniz şu anda doğrulanamadı.", "İşlem kullanıcı tarafından durduruldu (kredi doğrulanamadı).")
                 })
                 {
                     var form = new TranscriptionForm(client);

@@ -24,6 +24,8 @@ namespace CytaNor.Services.Api
         public string Token { get; private set; }
         public JObject UserData { get; private set; }
         public bool IsAuthenticated => !string.IsNullOrEmpty(Token);
+        // "Beni Hatırla" işaretli değilse oturum yalnızca bu çalışma için bellekte tutulur.
+        public bool RememberSession { get; set; } = true;
 
         // Oturum, WindowPlacement'ın window.json dosyasının yanında saklanır.
         private static string SessionPath => Path.Combine(
@@ -189,6 +191,7 @@ namespace CytaNor.Services.Api
 
         private void SaveSession()
         {
+            if (!RememberSession) return;
             try
             {
                 var session = new JObject { ["token"] = Token, ["expires_at"] = _expiresAt, ["user"] = UserData };

@@ -17,11 +17,10 @@ namespace CytaNor.Services.Api
         public const string SOURCE_SERVER = "Sunucudan alındı";
         public const string SOURCE_CACHE = "Önbellekten alındı";
 
-        // Belirli bir kredi bilgi mesajının güvenilir bir sunucu yanıtı olup olmadığını kontrol eder;
-        // istek başarısız olunca dönen önbellekteki bakiye bilinen bir bakiye sayılmaz
+        // Belirli bir kredi bilgi mesajının güvenilir bir sunucu/önbellek yanıtı olup olmadığını kontrol eder
         public static bool IsCreditInfoReliable(string message)
         {
-            return message == SOURCE_SERVER;
+            return message == SOURCE_SERVER || message == SOURCE_CACHE;
         }
 
         public CreditService(HttpClient httpClient, string baseUrl, AuthService authService)
