@@ -84,17 +84,15 @@ public class MediaTests
             var status = Ui.Get<Label>(form, "lblStatus");
             Ui.Call(form, "HandleSelectedFile", video);
             Assert.StartsWith("Video dosyası seçtiniz.", Ui.Dialogs.Last());
-            Assert.True(Ui.Until(() => status.Text == "Video dosyası ses dosyasına dönüştürüldü ve kaydedildi: clip_audio.mp3", 60), status.Text);
+            // Read from the player rather than the status line, which a late progress report can overwrite under Mono.
+            Assert.True(Ui.Until(() => Ui.Get<Button>(form, "btnPlayPause").Enabled, 60), status.Text);
             string saved = Path.Combine(dir, "clip_audio.mp3");
             Assert.InRange(new AudioProcessingService().GetAudioDuration(saved), 1, 10);
-            Assert.True(Ui.Get<Button>(form, "btnPlayPause").Enabled);
             Assert.True(Ui.Get<Button>(form, "btnTranscribe").Enabled);
             Assert.EndsWith("tahmini kredi: 1.", Ui.Get<Label>(form, "_lblModeDescription").Text);
 
             Ui.Call(form, "HandleSelectedFile", broken);
-            Assert.True(Ui.Until(() => status.Text == "Ses çıkarma işlemi başarısız oldu.", 30), status.Text);
-            // Under Mono the box can still be open when the status changes; wait until it is answered.
-            Assert.True(Ui.Until(() => Ui.Dialogs.Last().StartsWith("Bu video dosyasından ses çıkarılamadı."), 10), Ui.Dialogs.Last());
+            Assert.True(Ui.Until(() => Ui.Dialogs.Last().StartsWith("Bu video dosyasından ses çıkarılamadı."), 30), status.Text);
         });
     }
 

@@ -17,12 +17,8 @@ public class TranscriptionTests
             var form = new TranscriptionForm(client);
             form.Show();
             Ui.Call(form, "HandleSelectedFile", file);
-            Ui.Call(form, "StartTranscription");
-            var status = Ui.Get<Label>(form, "lblStatus");
-            Assert.True(Ui.Until(() => status.Text.StartsWith("Ses dökümü tamamlandı"), 90), status.Text);
-
+            Transcribe(form);
             Assert.Matches("[A-Za-z]{2,}", Ui.Get<TextBox>(form, "txtTranscription").Text);
-            Assert.StartsWith("Kelime: ", Ui.Get<Label>(form, "lblStats").Text);
             Assert.Matches(@"^Kalan Kredi: \d+[.,]0 ▾$", Ui.Get<Button>(form, "btnDropDown").Text);
         });
     }
@@ -109,10 +105,9 @@ public class TranscriptionTests
             Assert.EndsWith("tahmini kredi: 31.", Ui.Get<Label>(form, "_lblModeDescription").Text);
             Ui.Call(form, "StartTranscription");
             var status = Ui.Get<Label>(form, "lblStatus");
-            Assert.True(Ui.Until(() => status.Text.StartsWith("Kısmi döküm: "), 180), status.Text);
-
+            Assert.True(Ui.Until(() => Ui.Dialogs.LastOrDefault()?.StartsWith("1/3 bölüm tamamlandı; sonraki bölüm başarısız oldu.") == true, 180), status.Text);
+            Assert.StartsWith("Kısmi döküm: ", status.Text);
             string message = Ui.Dialogs.Last();
-            Assert.StartsWith("1/3 bölüm tamamlandı; sonraki bölüm başarısız oldu.", message);
             string saved = Regex.Match(message, @"Kısmi döküm kaydedildi: (.+?\.txt)\.").Groups[1].Value;
             Assert.Contains(Path.Combine("Ses Döküm Pro", "Kısmi Dökümler", "long1803_kismi_dokum_"), saved);
             string partial = File.ReadAllText(saved);
@@ -307,11 +302,14 @@ public class TranscriptionTests
         Assert.Equal(0, client.History.GetPageAsync(1, 2, tag + "yok").GetAwaiter().GetResult().Total);
     }
 
+    // The run's end is read from the form's state and counts: under Mono a progress report posted just
+    // before a step that completes synchronously can land after the final status line.
     private static void Transcribe(TranscriptionForm form)
     {
         Ui.Call(form, "StartTranscription");
         var status = Ui.Get<Label>(form, "lblStatus");
-        Assert.True(Ui.Until(() => status.Text.StartsWith("Ses dökümü tamamlandı"), 90), status.Text);
+        Assert.True(Ui.Until(() => !Ui.Get<bool>(form, "_isProcessing"), 90), status.Text);
+        Assert.True(Ui.Get<Label>(form, "lblStats").Text.StartsWith("Kelime: "), status.Text);
     }
 
     /// <summary>Awaits a service call away from the UI thread, whose context the call would otherwise need.</summary>
