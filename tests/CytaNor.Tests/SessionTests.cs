@@ -174,8 +174,7 @@ public class SessionTests
     }
 
     // J4: the same or an unreadable version is not newer; a mandatory update offers no "later" and closing
-    // it ends the program; a wrong
-    // SHA-256, plain http and another host are refused and leave no file.
+    // it ends the program; a wrong SHA-256, plain http and another host are refused and leave no file.
     [Fact]
     public void UpdateRulesRefuseWhatCannotBeTrusted()
     {

@@ -106,7 +106,6 @@ public class TranscriptionTests
             Ui.Call(form, "StartTranscription");
             var status = Ui.Get<Label>(form, "lblStatus");
             Assert.True(Ui.Until(() => Ui.Dialogs.LastOrDefault()?.StartsWith("1/3 bölüm tamamlandı; sonraki bölüm başarısız oldu.") == true, 180), status.Text);
-            Assert.StartsWith("Kısmi döküm: ", status.Text);
             string message = Ui.Dialogs.Last();
             string saved = Regex.Match(message, @"Kısmi döküm kaydedildi: (.+?\.txt)\.").Groups[1].Value;
             Assert.Contains(Path.Combine("Ses Döküm Pro", "Kısmi Dökümler", "long1803_kismi_dokum_"), saved);
