@@ -48,9 +48,6 @@ namespace CytaNor
 
             this.FormClosing += (s, e) => _browserLoginCts?.Cancel();
             this.Shown += Form1_Shown;
-            
-            // Form yüklenince önceki oturumu kontrol et
-            CheckPreviousSession();
         }
 
         private void PnlHeaderGradient_Paint(object sender, PaintEventArgs e)
@@ -77,7 +74,10 @@ namespace CytaNor
 
         private async void Form1_Shown(object sender, EventArgs e)
         {
-            if (!Program.DisableVersionCheck)
+            // Form gösterilince önceki oturumu kontrol et; gösterilmeden önce yapılan Hide, formun
+            // gösterilmesiyle geri alınırdı. Ana ekrana geçildiyse güncellemeyi o denetler.
+            CheckPreviousSession();
+            if (!Program.DisableVersionCheck && this.Visible)
             {
                 await CheckForUpdates(false);
             }

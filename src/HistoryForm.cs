@@ -55,6 +55,8 @@ public class HistoryForm : Form
         _searchDelay.Tick += async (s, e) =>
         {
             _searchDelay.Stop();
+            // LoadAsync skips while a page is still loading, so the search waits for another tick.
+            if (_loading) { _searchDelay.Start(); return; }
             _page = 1;
             await LoadAsync();
         };

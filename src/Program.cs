@@ -83,6 +83,9 @@ internal static class Program
                     if (s is TranscriptionForm tForm && tForm.IsLoggedOut)
                     {
                         Application.Exit();
+                        // Yeni örnek bu tek örnek kilidini bulup kapanmasın diye kilit önce bırakılır.
+                        mutex.ReleaseMutex();
+                        mutex.Dispose();
                         System.Diagnostics.Process.Start(Application.ExecutablePath);
                     }
                 };

@@ -2389,7 +2389,8 @@ namespace CytaNor
         private void TranscriptionForm_KeyDown(object sender, KeyEventArgs e)
         {
             // SuppressKeyPress stops each shortcut key from also reaching the focused text box.
-            // Ctrl+S needs text and Ctrl+Enter needs a selected file, both only while idle.
+            // Ctrl+S needs text and Ctrl+Enter the enabled start button (a selected file whose video
+            // conversion has finished), both only while idle; Escape cancels a running run.
             if (e.Control && e.KeyCode == Keys.F)
             {
                 e.SuppressKeyPress = true;
@@ -2414,7 +2415,7 @@ namespace CytaNor
             else if (e.Control && e.KeyCode == Keys.Enter)
             {
                 e.SuppressKeyPress = true;
-                if (!_isProcessing && !string.IsNullOrEmpty(_filePath))
+                if (!_isProcessing && !string.IsNullOrEmpty(_filePath) && btnTranscribe.Enabled)
                 {
                     StartTranscription();
                 }
@@ -2422,7 +2423,7 @@ namespace CytaNor
             else if (e.KeyCode == Keys.Escape && _isProcessing)
             {
                 e.SuppressKeyPress = true;
-                BtnTranscribe_Click(btnTranscribe, EventArgs.Empty);
+                _cancellationTokenSource?.Cancel();
             }
         }
 
@@ -3134,7 +3135,7 @@ namespace CytaNor
                 _lastTranscriptionIds.Add(detail.Id);
                 // Geçmiş dökümünden dışa aktarmada kaydın kendi dosya adı ve kaydedilmiş hash
                 // kullanılır; oturumda seçilmiş (farklı) bir dosyanın adı/hash'i geçersizdir.
-                _historySourceName = string.IsNullOrWhiteSpace(detail.FileName) ? null : detail.FileName;
+                _historySourceName = string.IsNullOrWhiteSpace(detail.FileName) ? string.Empty : detail.FileName;
                 _historySourceSha256 = string.IsNullOrWhiteSpace(detail.SourceSha256) ? null : detail.SourceSha256;
                 string displayText = _exportService.NormalizeSpeakerBlocksForDisplay(detail.Text);
                 txtTranscription.ForeColor = TextDark;

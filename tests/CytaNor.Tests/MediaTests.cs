@@ -84,6 +84,8 @@ public class MediaTests
             var status = Ui.Get<Label>(form, "lblStatus");
             Ui.Call(form, "HandleSelectedFile", video);
             Assert.StartsWith("Video dosyası seçtiniz.", Ui.Dialogs.Last());
+            Ui.Call(form, "TranscriptionForm_KeyDown", form, new KeyEventArgs(Keys.Control | Keys.Enter));
+            Assert.False(Ui.Get<bool>(form, "_isProcessing")); // no run on the video while it converts
             // Read from the player rather than the status line, which a late progress report can overwrite under Mono.
             Assert.True(Ui.Until(() => Ui.Get<Button>(form, "btnPlayPause").Enabled, 60), status.Text);
             string saved = Path.Combine(dir, "clip_audio.mp3");
@@ -112,6 +114,11 @@ public class MediaTests
         Assert.InRange(parts.Sum(audio.GetAudioDuration), total - 0.1, total + 0.1 * parts.Count);
         AudioProcessingService.CleanupLongAudioChunks(parts);
         Assert.False(Directory.Exists(Path.GetDirectoryName(parts[0])));
+
+        // The hourly split writes WAV data, so parts of an .m4a are named .wav.
+        List<string> hours = await audio.SplitAudioFileByHourAsync(Fixtures.Silence(3601, ".m4a"));
+        Assert.Equal(new[] { ".wav", ".wav" }, hours.Select(Path.GetExtension));
+        AudioProcessingService.CleanupLongAudioChunks(hours);
     }
 
     // J10: advanced mode sends a 30-minute file whole (standard mode splits it, see the partial
@@ -157,6 +164,8 @@ public class MediaTests
             var time = Ui.Get<Label>(form, "lblPlayerStatus");
             var slider = Ui.Get<TrackBar>(form, "trackBarAudio");
             var status = Ui.Get<Label>(form, "lblStatus");
+            int finished = 0;
+            player.PlaybackFinished += (s, e) => finished++;
 
             play.PerformClick();
             Assert.Equal("⏸", play.Text);
@@ -171,6 +180,8 @@ public class MediaTests
             Ui.Get<Button>(form, "btnStop").PerformClick();
             Assert.Equal(TimeSpan.Zero, player.CurrentTime);
             Assert.Equal(0, slider.Value);
+            Ui.Wait(0.3);
+            Assert.Equal(0, finished); // a stop partway is no finish
 
             var text = Ui.Get<TextBox>(form, "txtTranscription");
             text.Text = "Şahıs 1: Başlık.\n[00:00:02] Şahıs 1: İki saniye.";
@@ -179,6 +190,7 @@ public class MediaTests
             Assert.True(player.IsPlaying);
             Assert.InRange(player.CurrentTime.TotalSeconds, 2, 2.6);
             Assert.Equal("Kayıt 00:00:02 anından çalıyor.", status.Text);
+            Assert.True(Ui.Until(() => finished == 1, 10)); // reaching the end is one
             text.SelectionStart = 0;
             Ui.Call(form, "TxtTranscription_DoubleClick", text, EventArgs.Empty);
             Assert.StartsWith("Bu satırın kayıttaki zamanı bilinmiyor", status.Text);

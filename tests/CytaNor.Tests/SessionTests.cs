@@ -285,8 +285,11 @@ public class SessionTests
         Fixtures.SignedIn();
         Ui.Run(() =>
         {
-            var login = new Form1(); // the saved session goes straight on to the main window
-            var main = Open<TranscriptionForm>();
+            var login = new Form1();
+            login.Show(); // the saved session goes straight on to the main window; the login window stays hidden
+            Assert.True(Ui.Until(() => Open<TranscriptionForm>() != null, 10));
+            var main = Open<TranscriptionForm>()!;
+            Assert.False(login.Visible);
             Ui.Answer = DialogResult.No;
             Fire(main, "MenuItemCikisYap_Click");
             Assert.True(main.Visible && File.Exists(SessionFile));

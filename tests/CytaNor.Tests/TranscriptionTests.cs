@@ -299,6 +299,17 @@ public class TranscriptionTests
         Assert.Equal(new[] { $"sayfa_{tag}_3.wav", $"sayfa_{tag}_2.wav" }, first.Items.Select(i => i.FileName));
         Assert.Equal((2, $"sayfa_{tag}_1.wav"), (second.Page, second.Items.Single().FileName));
         Assert.Equal(0, client.History.GetPageAsync(1, 2, tag + "yok").GetAwaiter().GetResult().Total);
+
+        // A search typed while a page is still loading runs once that load is over.
+        Ui.Run(() =>
+        {
+            var history = new HistoryForm(client.History, null);
+            Ui.Set(history, "_loading", true);
+            Ui.Get<TextBox>(history, "_txtSearch").Text = tag;
+            Ui.Wait(0.6);
+            Ui.Set(history, "_loading", false);
+            Assert.True(Ui.Until(() => Ui.Get<ListView>(history, "_list").Items.Count == 3, 10));
+        });
     }
 
     // The run's end is read from the form's state and counts: under Mono a progress report posted just

@@ -30,14 +30,14 @@ namespace CytaNor.Services.Api
             try
             {
                 string requestUrl = $"{_baseUrl}/check_version.php";
-                var request = new HttpRequestMessage(HttpMethod.Get, requestUrl);
+                using var request = new HttpRequestMessage(HttpMethod.Get, requestUrl);
                 
                 if (_authService.IsAuthenticated)
                 {
                     request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", _authService.Token);
                 }
 
-                var response = await _httpClient.SendAsync(request);
+                using var response = await _httpClient.SendAsync(request);
 
                 if (!response.IsSuccessStatusCode)
                 {

@@ -171,13 +171,14 @@ namespace CytaNor.Services.Media
             _isPlaying = false;
 
             // When the device stopped because the end was reached, the reader is rewound so a
-            // later Play starts again from the beginning.
+            // later Play starts again from the beginning, and only then is playback finished; a
+            // Stop partway through is not.
             if (_audioFileReader != null && _audioFileReader.Position >= _audioFileReader.Length)
             {
                 _audioFileReader.Position = 0;
+                PlaybackFinished?.Invoke(this, EventArgs.Empty);
             }
 
-            PlaybackFinished?.Invoke(this, EventArgs.Empty);
             PlaybackStateChanged?.Invoke(this, EventArgs.Empty);
         }
 

@@ -330,6 +330,8 @@ namespace CytaNor.Services.Media
                             }
                             else
                             {
+                                // Parça WAV verisi taşır, uzantısı da .wav olur (ör. kayit_1.m4a değil kayit_1.wav).
+                                chunkPath = Path.ChangeExtension(chunkPath, ".wav");
                                 using (var writer = new WaveFileWriter(chunkPath, reader.WaveFormat))
                                 {
                                     byte[] buffer = new byte[1048576];
@@ -356,6 +358,12 @@ namespace CytaNor.Services.Media
                     if (chunks.Count == 0)
                     {
                         chunks.Add(audioPath);
+                    }
+                    else
+                    {
+                        // Yarım kalan parça listesi tam gibi dönmez: yazılan parçalar silinir, hata çağırana iletilir.
+                        CleanupLongAudioChunks(chunks);
+                        throw;
                     }
                     return chunks;
                 }
