@@ -29,8 +29,8 @@ namespace CytaNor
         public Form1()
         {
             InitializeComponent();
-            string dnaServer = Environment.GetEnvironmentVariable("API_SERVER_URL");
-            _apiClient = new ApiClient(dnaServer);
+            string apiServerUrl = Environment.GetEnvironmentVariable("API_SERVER_URL");
+            _apiClient = new ApiClient(apiServerUrl);
 
             this.Text = "Ses Döküm Pro v" + VersionInfo.CurrentVersion;
             

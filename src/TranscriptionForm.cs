@@ -3782,13 +3782,13 @@ namespace CytaNor
                     // Control characters, colons and square brackets become spaces, so a new name
                     // cannot end the label early or look like a time stamp; whitespace is then
                     // collapsed: "Av.: Ali" becomes "Av. Ali".
-                    string nv = System.Text.RegularExpressions.Regex.Replace((kv.Value.Text ?? string.Empty), @"[\x00-\x1F\x7F:\[\]]", " ");
-                    nv = System.Text.RegularExpressions.Regex.Replace(nv, @"\s+", " ").Trim();
+                    string newName = System.Text.RegularExpressions.Regex.Replace((kv.Value.Text ?? string.Empty), @"[\x00-\x1F\x7F:\[\]]", " ");
+                    newName = System.Text.RegularExpressions.Regex.Replace(newName, @"\s+", " ").Trim();
                     // Empty entries and names equal to the old label are dropped, so nothing is
                     // rewritten needlessly.
-                    if (nv.Length > 0 && nv != kv.Key)
+                    if (newName.Length > 0 && newName != kv.Key)
                     {
-                        renames[kv.Key] = nv;
+                        renames[kv.Key] = newName;
                     }
                 }
                 if (renames.Count == 0)

@@ -266,16 +266,16 @@ namespace CytaNor.Services.Api
 
                     double startTime = 0;
                     StringBuilder sentenceBuilder = new StringBuilder();
-                    bool isFirstWordInSentence = false;
+                    bool sentenceStarted = false;
 
                     foreach (var word in transcript.words)
                     {
                         double wordStart = (double)word.start / 1000;
 
-                        if (!isFirstWordInSentence)
+                        if (!sentenceStarted)
                         {
                             startTime = wordStart;
-                            isFirstWordInSentence = true;
+                            sentenceStarted = true;
                         }
 
                         string wordText = word.text.ToString();
@@ -289,11 +289,11 @@ namespace CytaNor.Services.Api
 
                             resultBuilder.AppendLine($"[{startFormatted} - {endFormatted}] {sentenceBuilder.ToString().Trim()}");
                             sentenceBuilder.Clear();
-                            isFirstWordInSentence = false;
+                            sentenceStarted = false;
                         }
                     }
 
-                    if (sentenceBuilder.Length > 0 && isFirstWordInSentence)
+                    if (sentenceBuilder.Length > 0 && sentenceStarted)
                     {
                         double lastWordEnd = 0;
 
