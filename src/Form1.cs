@@ -57,7 +57,7 @@ namespace CytaNor
             // Web sitesindeki gradient efektiyle uyumlu bir header
             using (LinearGradientBrush brush = new LinearGradientBrush(
                 panel.ClientRectangle,
-                Color.FromArgb(37, 99, 235),  // primary
+                PrimaryColor,
                 Color.FromArgb(59, 130, 246), // blue-500
                 LinearGradientMode.Horizontal))
             {

@@ -113,8 +113,7 @@ public sealed class MediaTranscriptionRunner
             else
             {
                 // Yükleme sınırına yaklaşan dosyalar bölünmeden, tek parça olarak sıkıştırılıp yükleniyor.
-                const long sourceUploadSafeBytes = 90L * 1024 * 1024;
-                bool sourceFitsUploadLimit = new FileInfo(audioPath).Length <= sourceUploadSafeBytes;
+                bool sourceFitsUploadLimit = new FileInfo(audioPath).Length <= AudioProcessingService.MAX_DIRECT_UPLOAD_BYTES;
                 if (!sourceFitsUploadLimit)
                 {
                     progress?.Report("Büyük dosya yükleme için sıkıştırılıyor...");

@@ -314,7 +314,7 @@ namespace CytaNor
                     // Marka şeridi: canlı maviden açık maviye yatay geçiş
                     using (LinearGradientBrush brush = new LinearGradientBrush(
                         _headerPanel.ClientRectangle,
-                        Color.FromArgb(37, 99, 235),
+                        PrimaryColor,
                         Color.FromArgb(59, 130, 246),
                         LinearGradientMode.Horizontal))
                     {
@@ -1756,7 +1756,7 @@ namespace CytaNor
                 else
                 {
                     // Kısa ama büyük dosya yüklenmeden önce tek parça olarak sıkıştırılır.
-                    if (new FileInfo(_filePath).Length > 90L * 1024 * 1024)
+                    if (new FileInfo(_filePath).Length > AudioProcessingService.MAX_DIRECT_UPLOAD_BYTES)
                     {
                         UpdateStatus("Büyük dosya yükleme için sıkıştırılıyor...", PrimaryColor);
                         try

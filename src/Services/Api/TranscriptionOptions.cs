@@ -49,9 +49,9 @@ namespace CytaNor.Services.Api
         /// <summary>Kredi çarpanı: 1x veya 2x.</summary>
         public int CreditMultiplier => IsAdvanced ? 2 : 1;
 
-        public int ChunkThresholdSeconds => IsAdvanced ? 7200 : 1800;
+        public int ChunkThresholdSeconds => IsAdvanced ? AudioProcessingService.ADVANCED_AUDIO_BATCH_THRESHOLD_SECONDS : AudioProcessingService.LONG_AUDIO_BATCH_THRESHOLD_SECONDS;
 
-        public int ChunkSeconds => IsAdvanced ? 3600 : 900;
+        public int ChunkSeconds => IsAdvanced ? AudioProcessingService.ADVANCED_AUDIO_CHUNK_SECONDS : AudioProcessingService.LONG_AUDIO_CHUNK_SECONDS;
 
         /// <summary>
         /// Bu medya ve seçili mod için tahmini kredi.
