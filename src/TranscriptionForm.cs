@@ -1111,7 +1111,7 @@ namespace CytaNor
             // temporary audio's name.
             var fileInfo = new FileInfo(_filePath);
             var isVideo = _audioProcessingService.IsVideoFile(_filePath);
-            txtFilePath.Text = $"{fileInfo.Name}";
+            txtFilePath.Text = fileInfo.Name;
             lblStats.Text = isVideo ? "Video -> MP3 -> Döküm" : "Ses dosyası hazır";
             btnTranscribe.Text = "⚡ Dökümü Başlat";
             _selectedDurationSeconds = 0;

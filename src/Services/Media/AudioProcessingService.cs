@@ -242,7 +242,7 @@ namespace CytaNor.Services.Media
                         return chunks;
                     }
 
-                    int numParts = (int)Math.Ceiling(duration / (double)splitDurationSeconds);
+                    int numParts = (int)Math.Ceiling(duration / splitDurationSeconds);
                     progressHandler?.Report($"Dosya {numParts} adet {label} parçalara bölünecek...");
 
                     string outputDir = Path.GetDirectoryName(audioPath);
@@ -260,7 +260,7 @@ namespace CytaNor.Services.Media
 
                             // Parçanın başlangıcı ve uzunluğu byte olarak hesaplanır
                             long startBytePos = (long)((double)(i * splitDurationSeconds) * reader.WaveFormat.AverageBytesPerSecond);
-                            long bytesToRead = (long)(Math.Min((double)splitDurationSeconds, duration - (i * splitDurationSeconds)) * reader.WaveFormat.AverageBytesPerSecond);
+                            long bytesToRead = (long)(Math.Min(splitDurationSeconds, duration - (i * splitDurationSeconds)) * reader.WaveFormat.AverageBytesPerSecond);
                             reader.Position = startBytePos;
 
                             if (ext.ToLower() == ".mp3")
@@ -461,7 +461,7 @@ namespace CytaNor.Services.Media
                         cancellationToken.ThrowIfCancellationRequested();
                         double startSeconds = part * (double)chunkSeconds;
                         double currentDuration = Math.Min(
-                            (double)chunkSeconds,
+                            chunkSeconds,
                             totalDurationSeconds - startSeconds);
                         string safeBaseName = Path.GetFileNameWithoutExtension(audioPath);
                         var tempWavPath = Path.Combine(workDir, $"{safeBaseName}_part_{part + 1:000}.wav");
@@ -619,7 +619,7 @@ namespace CytaNor.Services.Media
             int required = 0;
             for (double startSeconds = 0; startSeconds < durationSeconds; startSeconds += chunkSeconds)
             {
-                double partDuration = Math.Min((double)chunkSeconds, durationSeconds - startSeconds);
+                double partDuration = Math.Min(chunkSeconds, durationSeconds - startSeconds);
                 required += (int)Math.Ceiling(partDuration / 60.0);
             }
 

@@ -85,8 +85,7 @@ namespace CytaNor.Services.Media
         {
             if (string.IsNullOrWhiteSpace(value))
                 return null;
-            string parts = value.Trim();
-            string[] split = parts.Split(':');
+            string[] split = value.Trim().Split(':');
             int hours = 0, minutes, seconds;
             if (split.Length == 2)
             {
